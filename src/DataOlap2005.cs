@@ -360,9 +360,10 @@ namespace BELMEVEL.Analytics.Olap2005
                 }
                 
                 int i = 0;
-                // The suffix is appended again on each try: "Sales_001", then "Sales_001_002", and
-                // so on. A name ending in "_" gets no extra underscore, e.g. "Sales_" gives
+                // Each try puts its suffix on the base name: "Sales_001", then "Sales_002", and so
+                // on. A name ending in "_" gets no extra underscore, e.g. "Sales_" gives
                 // "Sales_001". After 99 names that are already taken, it gives up.
+                string baseName = databaseCloneName;
                 do
                 {
                     i++;
@@ -371,13 +372,13 @@ namespace BELMEVEL.Analytics.Olap2005
                         throw new Exception(string.Format("Cannot clone the database '{0}', there are already too many copies of it", DatabaseName));
                     }
 
-                    if (databaseCloneName.EndsWith("_"))
+                    if (baseName.EndsWith("_"))
                     {
-                        databaseCloneName = string.Format("{0}{1:D3}", databaseCloneName, i);
+                        databaseCloneName = string.Format("{0}{1:D3}", baseName, i);
                     }
                     else
                     {
-                        databaseCloneName = string.Format("{0}_{1:D3}", databaseCloneName, i);
+                        databaseCloneName = string.Format("{0}_{1:D3}", baseName, i);
                     }
                 } while (dbServer.Databases.ContainsName(databaseCloneName));
 
@@ -474,9 +475,9 @@ namespace BELMEVEL.Analytics.Olap2005
                 // message left by an earlier build cannot be raised as this build's error.
                 OLAPHelper.DataFlowException = string.Empty;
                 string StageTable = "Stage_" + SourceTable;
-                // Example: "Orders" gives "Stage_Orders" and then "Temp_Orders". Replace acts on
-                // every occurrence, so a source table already named "Stage_X" gives "Temp_Temp_X".
-                string TempTable = StageTable.Replace("Stage_", "Temp_");
+                // Example: "Orders" gives "Stage_Orders" and "Temp_Orders", the names that the
+                // scripts use; a source table named "Stage_X" gives "Temp_Stage_X".
+                string TempTable = "Temp_" + SourceTable;
 
                 // get the scripts
                 int mci = SiteId;
@@ -1163,7 +1164,7 @@ namespace BELMEVEL.Analytics.Olap2005
             DTSExecResult Condition)
         {
             DateTime startTime = DateTime.Now;
-            string methodName = "AddCheckSourceFilterStep";
+            string methodName = "AddPrecedenceConstraint";
 
             if (LogClass.ServerLogRequired) startTime = LogClass.WriteMethodStart(ClassName, methodName);
 
