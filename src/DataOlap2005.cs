@@ -916,6 +916,8 @@ namespace BELMEVEL.Analytics.Olap2005
 
             try
             {
+                // A message left by the temp data flow must not be raised as this step's error.
+                OLAPHelper.DataFlowException = string.Empty;
                 Executable oStep = newPkg.Executables.Add("STOCK:PipelineTask");
                 TaskHost thStep = oStep as TaskHost;
                 thStep.Name = string.Format("Step {0:0#} - Insert new records into '{1}'", StepCount, StageTable);
