@@ -480,9 +480,7 @@ namespace BELMEVEL.Analytics.Olap2005
                 string TempTable = "Temp_" + SourceTable;
 
                 // get the scripts
-                int mci = SiteId;
-                int md= MasterCompanyId;
-                string chkSquared = GlobalHelper.GetScript(ScriptType.CheckSquaredDatabase, "", mci, md, "", "", "");
+                string chkSquared = GlobalHelper.GetScript(ScriptType.CheckSquaredDatabase, "", SiteId, MasterCompanyId, "", "", "");
 
                 string srcFilter = GlobalHelper.GetScript(ScriptType.CheckSourceFilter, SourceTable, SiteId, CompanyId, "", "", "");
                 string chkFilterIsNull = GlobalHelper.GetScript(ScriptType.CheckSourceFilterValue, SourceTable, SiteId, CompanyId, "", "", "");
