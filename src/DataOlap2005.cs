@@ -748,7 +748,7 @@ namespace BELMEVEL.Analytics.Olap2005
 
                 sourceDesign.ComponentClassID = "DTSAdapter.OleDbSource";
                 sourceDesign.ValidateExternalMetadata = true;
-                sourceDesign.Name = string.Format("Ole DB Source");
+                sourceDesign.Name = "Ole DB Source";
 
                 // Instantiate design time component
                 IDTSDesigntimeComponent90 sourceDesigntime = sourceDesign.Instantiate();
@@ -934,7 +934,7 @@ namespace BELMEVEL.Analytics.Olap2005
 
                 sourceDesign.ComponentClassID = "DTSAdapter.OleDbSource";
                 sourceDesign.ValidateExternalMetadata = true;
-                sourceDesign.Name = string.Format("OLE DB Source");
+                sourceDesign.Name = "OLE DB Source";
 
                 // Instantiate the OleDbSource design-time instance.
                 IDTSDesigntimeComponent90 sourceDesigntime = sourceDesign.Instantiate();
