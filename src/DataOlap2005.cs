@@ -785,22 +785,22 @@ namespace BELMEVEL.Analytics.Olap2005
                 derivedCompDesign.InputCollection[0].ExternalMetadataColumnCollection.IsUsed = false;
                 derivedCompDesign.InputCollection[0].HasSideEffects = false;
 
-                IDTSOutput90 sourceOut = derivedCompDesign.OutputCollection[0];
+                IDTSOutput90 derivedOut = derivedCompDesign.OutputCollection[0];
                 // The new column goes in at position 0. Its name must match a column in the temp
                 // table, because destination columns are mapped by name.
-                IDTSOutputColumn90 insertColumn = derivedInst.InsertOutputColumnAt(sourceOut.ID, 0, "Company_Id", "BELMEVEL Company Id");
-                derivedInst.SetOutputColumnDataTypeProperties(sourceOut.ID, insertColumn.ID, Microsoft.SqlServer.Dts.Runtime.Wrapper.DataType.DT_I4, 0, 0, 0, 0);
+                IDTSOutputColumn90 insertColumn = derivedInst.InsertOutputColumnAt(derivedOut.ID, 0, "Company_Id", "BELMEVEL Company Id");
+                derivedInst.SetOutputColumnDataTypeProperties(derivedOut.ID, insertColumn.ID, Microsoft.SqlServer.Dts.Runtime.Wrapper.DataType.DT_I4, 0, 0, 0, 0);
                 // The expression is the company id as a literal, so every row in this package gets
                 // the same value, e.g. 12 for company 12. The data type is set both before and
                 // after the expression so that the column stays DT_I4.
-                derivedInst.SetOutputColumnProperty(sourceOut.ID, insertColumn.ID, "Expression", CompanyId.ToString());
-                derivedInst.SetOutputColumnDataTypeProperties(sourceOut.ID, insertColumn.ID, Microsoft.SqlServer.Dts.Runtime.Wrapper.DataType.DT_I4, 0, 0, 0, 0);
+                derivedInst.SetOutputColumnProperty(derivedOut.ID, insertColumn.ID, "Expression", CompanyId.ToString());
+                derivedInst.SetOutputColumnDataTypeProperties(derivedOut.ID, insertColumn.ID, Microsoft.SqlServer.Dts.Runtime.Wrapper.DataType.DT_I4, 0, 0, 0, 0);
 
                 if (LogClass.ServerLogRequired) LogClass.WriteMethodMessage(ClassName, methodName, "Created the data flow Derived column step");
                 
                 // Create the path source to derived column
-                IDTSPath90 sourceToSSCountPath = thePipe.PathCollection.New();
-                sourceToSSCountPath.AttachPathAndPropagateNotifications(sourceDesign.OutputCollection[0],
+                IDTSPath90 dataFlowPath = thePipe.PathCollection.New();
+                dataFlowPath.AttachPathAndPropagateNotifications(sourceDesign.OutputCollection[0],
                     derivedCompDesign.InputCollection[0]);
 
                 if (LogClass.ServerLogRequired) LogClass.WriteMethodMessage(ClassName, methodName, "Created the data flow Row count step");
@@ -814,10 +814,10 @@ namespace BELMEVEL.Analytics.Olap2005
                 destInstance.ProvideComponentProperties();
 
                 // Create the path derived column to destination
-                sourceToSSCountPath = thePipe.PathCollection.New();
+                dataFlowPath = thePipe.PathCollection.New();
                 // The path is attached before the destination metadata is refreshed, so that the
                 // virtual input already lists the upstream columns.
-                sourceToSSCountPath.AttachPathAndPropagateNotifications(derivedCompDesign.OutputCollection[0], destDesign.InputCollection[0]);
+                dataFlowPath.AttachPathAndPropagateNotifications(derivedCompDesign.OutputCollection[0], destDesign.InputCollection[0]);
 
                 // Associate connection
                 ConnectionManager wDestCm = newPkg.Connections["Belmevel_Analytics_Destination"];
@@ -969,8 +969,8 @@ namespace BELMEVEL.Analytics.Olap2005
                 destInstance.ProvideComponentProperties();
 
                 // Create the path between source and destination components
-                IDTSPath90 sourceToSSCountPath = thePipe.PathCollection.New();
-                sourceToSSCountPath.AttachPathAndPropagateNotifications(sourceDesign.OutputCollection[0],
+                IDTSPath90 dataFlowPath = thePipe.PathCollection.New();
+                dataFlowPath.AttachPathAndPropagateNotifications(sourceDesign.OutputCollection[0],
                     destDesign.InputCollection[0]);
 
                 // Associate destination connection
